@@ -62,6 +62,7 @@ namespace VPNControl
 
 				Console.WriteLine("Starting \"{0}\" {1} in {2}", FileName, Arguments, WorkDir);
 				ServerControl. StdOutText="";
+				ServerControl.OpenVPN=null;
 				ProcessStartInfo psi =
 					new ProcessStartInfo(FileName, Arguments);
 				psi.UseShellExecute = false;
@@ -247,7 +248,9 @@ namespace VPNControl
 		 */
 		public static void Start()
 		{
-			TcpServerChannel channel=new TcpServerChannel(761);
+			BinaryServerFormatterSinkProvider provider=new BinaryServerFormatterSinkProvider();
+			provider.TypeFilterLevel=System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+			TcpServerChannel channel=new TcpServerChannel("server", 761, provider);
 			ChannelServices.RegisterChannel(channel, false);
 
 			RemotingConfiguration.RegisterWellKnownServiceType(typeof(Control), "Control", WellKnownObjectMode.SingleCall);
