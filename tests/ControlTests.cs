@@ -80,7 +80,7 @@ namespace VPNControl.Tests
 		string Script(string body)
 		{
 			string path=Path.Combine(dir, "app/mac/openvpn");
-			Directory.CreateDirectory(Path.Combine(dir, "app/mac"));
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			File.WriteAllText(path, "#!/bin/sh\n"+body+"\nexec sleep 30\n");
 			Process.Start("chmod", "+x "+path).WaitForExit();
 			return path;
