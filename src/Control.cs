@@ -20,16 +20,20 @@ namespace VPNControl
 		public ILogger Logger;
 
 		public Control() {
-			ServerControl.OnLog +=delegate (string line) {
+			ServerControl.LogHandler handler=null;
+			handler=delegate (string line) {
 				if(Logger!=null)
 				{
 					try
 					{
 						Logger.LogEvent(line);
+						return;
 					}
 					catch {}
 				}
+				ServerControl.OnLog -=handler;
 			};
+			ServerControl.OnLog +=handler;
 		}
 		static string AppPath=System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
 		/*
@@ -43,14 +47,15 @@ namespace VPNControl
 				if(Environment.OSVersion.Platform==PlatformID.Win32NT)
 				{
 					FileName=Path.GetFullPath(FileName);
-					if(!FileName.ToLower().StartsWith(AppPath.ToLower()))
+					if(!FileName.ToLower().StartsWith((AppPath+Path.DirectorySeparatorChar).ToLower()))
 					{
 						throw new UnauthorizedAccessException();
 					}
 				}
 				else
 				{
-					if(!FileName.Contains("app/mac/openvpn"))
+					FileName=Path.GetFullPath(FileName);
+					if(!FileName.StartsWith(AppPath+Path.DirectorySeparatorChar) || !FileName.Contains("app/mac/openvpn"))
 					{
 						throw new UnauthorizedAccessException();
 					}
@@ -85,6 +90,7 @@ namespace VPNControl
 					return false;
 				}
 				Console.WriteLine ("Started.");
+				ServerControl.OpenVPN.BeginErrorReadLine();
 
 				ServerControl.ControlThread=new Thread(new ThreadStart(
 					ServerControl.ControlProc
@@ -165,13 +171,15 @@ namespace VPNControl
 		{
 			try
 			{
-				ProcessStartInfo psi=new ProcessStartInfo ("kextload", KExtPath);
+				ProcessStartInfo psi=new ProcessStartInfo ("kextload", "\""+KExtPath.Replace("\\", "\\\\").Replace("\"", "\\\"")+"\"");
 				psi.RedirectStandardOutput=true;
 				psi.UseShellExecute=false;
-				Process proc=Process.Start (psi);
-				Console.WriteLine ("Kextload {0}", proc.Id);
-				proc.WaitForExit ();
-				return proc.StandardOutput.ReadToEnd ();
+				using(Process proc=Process.Start (psi))
+				{
+					Console.WriteLine ("Kextload {0}", proc.Id);
+					proc.WaitForExit ();
+					return proc.StandardOutput.ReadToEnd ();
+				}
 			}
 			catch(Exception e)
 			{
@@ -228,7 +236,7 @@ namespace VPNControl
 			{
 				lock(Lock)
 				{
-					if(OpenVPN!=null && !OpenVPN.HasExited)
+					if(ControlThread==Thread.CurrentThread && OpenVPN!=null && !OpenVPN.HasExited)
 					{
 						OpenVPN.Kill ();
 					}
@@ -250,7 +258,11 @@ namespace VPNControl
 		{
 			BinaryServerFormatterSinkProvider provider=new BinaryServerFormatterSinkProvider();
 			provider.TypeFilterLevel=System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
-			TcpServerChannel channel=new TcpServerChannel("server", 761, provider);
+			System.Collections.Hashtable properties=new System.Collections.Hashtable();
+			properties["name"]="server";
+			properties["port"]=761;
+			properties["bindTo"]="127.0.0.1";
+			TcpServerChannel channel=new TcpServerChannel(properties, provider);
 			ChannelServices.RegisterChannel(channel, false);
 
 			RemotingConfiguration.RegisterWellKnownServiceType(typeof(Control), "Control", WellKnownObjectMode.SingleCall);

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
@@ -35,7 +38,7 @@ namespace VPNControl.Tests
 
 		Process daemon;
 		Control control;
-		string dir=Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+		string dir=Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid.NewGuid().ToString());
 
 		public ControlTests()
 		{
@@ -90,6 +93,18 @@ namespace VPNControl.Tests
 		public void StopDaemonEndsTheDaemon()
 		{
 			Assert.Equal(1, control.CheckConnection());
+			foreach(NetworkInterface face in NetworkInterface.GetAllNetworkInterfaces())
+			{
+				foreach(UnicastIPAddressInformation address in face.GetIPProperties().UnicastAddresses)
+				{
+					if(address.Address.AddressFamily==AddressFamily.InterNetwork && !IPAddress.IsLoopback(address.Address))
+					{
+						Assert.Throws<SocketException>(delegate {
+							new TcpClient().Connect(address.Address, 761);
+						});
+					}
+				}
+			}
 			control.StopDaemon();
 			Assert.True(daemon.WaitForExit(10000));
 		}
@@ -100,16 +115,25 @@ namespace VPNControl.Tests
 			Assert.Throws<UnauthorizedAccessException>(delegate {
 				control.Start("/bin/ls", "", "/");
 			});
+			Assert.Throws<UnauthorizedAccessException>(delegate {
+				control.Start(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory)+"x/app/mac/openvpn", "", "/");
+			});
 		}
 
 		[Fact]
 		public void StartRunsAndStopEnds()
 		{
-			Assert.True(control.Start(Script("echo one; echo two"), "", dir));
+			string script=Script("echo one; echo two");
+			Assert.True(control.Start(script, "", dir));
 			Assert.True(control.Running);
 			WaitFor(delegate {
 				return control.StdOut=="one\ntwo\n";
 			});
+			Assert.True(control.Start(script, "", dir));
+			WaitFor(delegate {
+				return control.StdOut=="one\ntwo\n";
+			});
+			Assert.True(control.Running);
 			control.Stop();
 			Assert.False(control.Running);
 			Assert.False(control.Start(Path.Combine(dir, "none/app/mac/openvpn"), "", dir));
@@ -143,7 +167,9 @@ namespace VPNControl.Tests
 		[Fact]
 		public void InstallKExtLoadsAFolder()
 		{
-			Assert.Equal(dir+" loaded\n", control.InstallKExt(dir));
+			string kext=Path.Combine(dir, "tun kext");
+			Directory.CreateDirectory(kext);
+			Assert.Equal(kext+" loaded\n", control.InstallKExt(kext));
 		}
 	}
 }
