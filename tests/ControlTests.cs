@@ -38,12 +38,12 @@ namespace VPNControl.Tests
 
 		Process daemon;
 		Control control;
-		string dir=Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Guid.NewGuid().ToString());
+		static string bin=AppDomain.CurrentDomain.BaseDirectory;
+		string dir=Path.Combine(bin, Guid.NewGuid().ToString());
 
 		public ControlTests()
 		{
 			Directory.CreateDirectory(dir);
-			string bin=AppDomain.CurrentDomain.BaseDirectory;
 			ProcessStartInfo psi=new ProcessStartInfo("mono", Path.Combine(bin, "VPNControl.exe"));
 			psi.UseShellExecute=false;
 			psi.EnvironmentVariables["PATH"]=Path.GetFullPath(Path.Combine(bin, "../../../../stubs"))+":"+psi.EnvironmentVariables["PATH"];
@@ -116,7 +116,7 @@ namespace VPNControl.Tests
 				control.Start("/bin/ls", "", "/");
 			});
 			Assert.Throws<UnauthorizedAccessException>(delegate {
-				control.Start(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory)+"x/app/mac/openvpn", "", "/");
+				control.Start(Path.GetDirectoryName(bin)+"x/app/mac/openvpn", "", "/");
 			});
 		}
 
