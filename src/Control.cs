@@ -66,7 +66,7 @@ namespace VPNControl
 				StopIt ();
 
 				Console.WriteLine("Starting \"{0}\" {1} in {2}", FileName, Arguments, WorkDir);
-				ServerControl. StdOutText="";
+				ServerControl.StdOutText="";
 				ServerControl.OpenVPN=null;
 				ProcessStartInfo psi =
 					new ProcessStartInfo(FileName, Arguments);
