@@ -44,9 +44,9 @@ namespace VPNControl
 			Console.WriteLine("Recieved START request");
 			if(FileName!="openvpn")
 			{
+				FileName=Path.GetFullPath(FileName);
 				if(Environment.OSVersion.Platform==PlatformID.Win32NT)
 				{
-					FileName=Path.GetFullPath(FileName);
 					if(!FileName.ToLower().StartsWith((AppPath+Path.DirectorySeparatorChar).ToLower()))
 					{
 						throw new UnauthorizedAccessException();
@@ -54,7 +54,6 @@ namespace VPNControl
 				}
 				else
 				{
-					FileName=Path.GetFullPath(FileName);
 					if(!FileName.StartsWith(AppPath+Path.DirectorySeparatorChar) || !FileName.Contains("app/mac/openvpn"))
 					{
 						throw new UnauthorizedAccessException();
